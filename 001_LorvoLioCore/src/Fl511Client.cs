@@ -92,7 +92,11 @@ public sealed class Fl511Client
         var body =
             $"draw={draw}&start={start}&length={length}" +
             "&search[value]=&search[regex]=false";
-        using var req = new HttpRequestMessage(HttpMethod.Post, ListUrl)
+        // CAMFINDER_FL511_URL points the list at another server (development and tests).
+        var url = Environment.GetEnvironmentVariable("CAMFINDER_FL511_URL") is { } e && !string.IsNullOrWhiteSpace(e)
+            ? e.Trim()
+            : ListUrl;
+        using var req = new HttpRequestMessage(HttpMethod.Post, url)
         {
             Content = new StringContent(body, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded"),
         };

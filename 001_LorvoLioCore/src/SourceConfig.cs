@@ -178,8 +178,6 @@ public sealed class SourceConfig
     public bool IsDisabled(string sourceId) => !string.IsNullOrWhiteSpace(sourceId) && _disabled.Contains(sourceId);
 }
 
-public enum SourceHealth { Ok, Failed, Stale, SkippedNoKey, SkippedDisabled, Bundled, Catalog }
-
 public sealed class SourceStatus
 {
     public string Id { get; set; } = "";

@@ -22,5 +22,14 @@ public enum SourceHealth
     Bundled,
 
     /// <summary>Came from the signed web camera catalog (ADR 0011 merge path for newer-than-binary cameras).</summary>
-    Catalog
+    Catalog,
+
+    /// <summary>Bundled list holds this source's official cameras.</summary>
+    BundledOfficial,
+
+    /// <summary>Bundled list holds no cameras of this source.</summary>
+    BundledNoMatches,
+
+    /// <summary>The feed answered with no cameras; the last known good list was kept.</summary>
+    Empty
 }

@@ -38,7 +38,7 @@ public static class UrlPrivacy
         {
             // Values under 4 characters are skipped so short strings don't mask ordinary text.
             if (string.IsNullOrWhiteSpace(secret) || secret.Length < 4) continue;
-            result = result.Replace(secret, "***", StringComparison.Ordinal);
+            result = result.Replace(secret, "***");
         }
         return result;
     }

@@ -168,7 +168,7 @@ internal sealed class LicenseDialog : Form
         // license never runs before the user can see it.
         Shown += (_, _) =>
         {
-            if (Result.Status == LicenseStatus.NetworkUnavailable)
+            if (Result.Status == LicenseStatus.OnlineLimited)
             {
                 CheckNow();
             }
@@ -199,17 +199,17 @@ internal sealed class LicenseDialog : Form
                 return;
             }
             // A valid result can still be unconfirmed. That case shows as an error, and a required
-            // dialog closes only on Confirmed.
+            // dialog closes only on Ok.
             if (checkResult.IsValid)
             {
                 Result = checkResult;
                 Render(checkResult, announce: false);
                 ShowMessage(
-                    checkResult.OnlineTier == OnlineCheckTier.Confirmed
+                    checkResult.OnlineTier == OnlineCheckTier.Ok
                         ? "License confirmed."
                         : "Could not confirm the license online yet. Try again when the internet connection is working.",
-                    error: checkResult.OnlineTier != OnlineCheckTier.Confirmed);
-                if (_required && checkResult.OnlineTier == OnlineCheckTier.Confirmed)
+                    error: checkResult.OnlineTier != OnlineCheckTier.Ok);
+                if (_required && checkResult.OnlineTier == OnlineCheckTier.Ok)
                 {
                     DialogResult = DialogResult.OK;
                     Close();
@@ -367,7 +367,7 @@ internal sealed class LicenseDialog : Form
             // With a valid license the button reads Close, even in the required dialog.
             _close.Text = "&Close";
             // The degraded tier replaces the plain "Licensed" state set above.
-            if (r.OnlineTier == OnlineCheckTier.DegradedNeedsOnline)
+            if (r.OnlineTier == OnlineCheckTier.Warning)
             {
                 _state.Text = "Licensed (please confirm online soon)";
                 _state.ForeColor = Theme.CopperBright;
@@ -385,11 +385,11 @@ internal sealed class LicenseDialog : Form
             {
                 LicenseStatus.Missing => "A license is required to use CamFinder",
                 LicenseStatus.Expired => "License expired",
-                LicenseStatus.ClockInvalid => "Check this PC's date and time",
-                LicenseStatus.Unlocked => "This license is not locked to a PC",
-                LicenseStatus.HardwareMismatch => "This license is for a different PC",
+                LicenseStatus.ClockBehind => "Check this PC's date and time",
+                LicenseStatus.NotLocked => "This license is not locked to a PC",
+                LicenseStatus.WrongPc => "This license is for a different PC",
                 LicenseStatus.WrongProduct => "This license is for a different product",
-                LicenseStatus.NetworkUnavailable => OnlineCheckPolicy.StatusIsFinal(_store.LastOnlineStatus())
+                LicenseStatus.OnlineLimited => OnlineCheckPolicy.StatusIsFinal(_store.LastOnlineStatus())
                     ? "This license is no longer active"
                     : "CamFinder needs to confirm your license online",
                 _ => "License problem",
@@ -419,16 +419,16 @@ internal sealed class LicenseDialog : Form
         // text is shown. Other tiers add no status line.
         var msg = r.OnlineTier switch
         {
-            OnlineCheckTier.Confirmed => r.OnlineMessage.Length > 0 && r.OnlineMessage.Length <= 40
+            OnlineCheckTier.Ok => r.OnlineMessage.Length > 0 && r.OnlineMessage.Length <= 40
                 ? r.OnlineMessage
                 : "not confirmed yet (it will be when this PC is online).",
-            OnlineCheckTier.DegradedNeedsOnline => "not confirmed for over 14 days. Please connect to the internet soon.",
+            OnlineCheckTier.Warning => "not confirmed for over 14 days. Please connect to the internet soon.",
             _ => "",
         };
         // The "Online check:" line appears only when the tier produced a message.
         _online.Text = (msg.Length > 0 ? "Online check: " + msg + "\r\n" : "") +
             "Confirmed with harborlane.example about once a day. Works 14 days without a connection.";
-        _online.ForeColor = r.OnlineTier == OnlineCheckTier.DegradedNeedsOnline
+        _online.ForeColor = r.OnlineTier == OnlineCheckTier.Warning
             ? Theme.CopperBright
             : Theme.CopperPale;
     }

@@ -197,11 +197,11 @@ internal sealed class ListUpdateDialog : Form
 
     private void Show(UpdateResult result)
     {
-        // Any outcome other than Updated or UpToDate is shown as a failure.
+        // Any outcome other than Updated or AlreadyCurrent is shown as a failure.
         string lead = result.Outcome switch
         {
             UpdateOutcome.Updated => "Updated.  ",
-            UpdateOutcome.UpToDate => "Up to date.  ",
+            UpdateOutcome.AlreadyCurrent => "Up to date.  ",
             _ => "Could not update.  "
         };
 

@@ -185,7 +185,7 @@ internal sealed class MainForm : Form
             // day left", 31 shows none.
             var days = _license.DaysLeft(_licenses.UtcNow) ?? 0;
             var who = string.IsNullOrWhiteSpace(lic.Customer) ? "" : $"Licensed to {lic.Customer}  ·  ";
-            var unconfirmed = _license.OnlineTier == OnlineCheckTier.GraceUnconfirmed;
+            var unconfirmed = _license.OnlineTier == OnlineCheckTier.Warning;
             _licenseLabel.Text = $"{who}expires {lic.Expires:yyyy-MM-dd}"
                 + (days <= 30 ? $" ({days} day{(days == 1 ? "" : "s")} left)" : "")
                 + (unconfirmed ? "  ·  connect to the internet to confirm" : "");
@@ -193,7 +193,7 @@ internal sealed class MainForm : Form
         }
         else
         {
-            _licenseLabel.Text = _license.Status == LicenseStatus.OnlineNeeded
+            _licenseLabel.Text = _license.Status == LicenseStatus.OnlineLimited
                 ? "License needs an online check"
                 : "Not licensed";
             _licenseLabel.ForeColor = Theme.Danger;
@@ -320,7 +320,7 @@ internal sealed class MainForm : Form
 
     Control BuildHeader()
     {
-        var panel = new Panel { Height = 58, BackColor = Theme.Bg, Padding = new Padding(0) };
+        var panel = new Panel { Width = 1180, Height = 58, BackColor = Theme.Bg, Padding = new Padding(0) };
 
         var bar = new Panel { Dock = DockStyle.Top, Height = 3, BackColor = Theme.Copper };
         var title = new Label
@@ -458,7 +458,7 @@ internal sealed class MainForm : Form
 
     Control BuildActions(out Button openLive, out Button openMap, out Button fav, out Button refresh)
     {
-        var panel = new Panel { Height = 32, BackColor = Theme.Bg, Padding = new Padding(12, 0, 12, 0) };
+        var panel = new Panel { Width = 1180, Height = 32, BackColor = Theme.Bg, Padding = new Padding(12, 0, 12, 0) };
 
         openLive = Theme.MakeButton("&View camera", primary: true);
         openLive.Location = new Point(16, 2);
@@ -874,7 +874,6 @@ internal sealed class MainForm : Form
             OriginLabel = label,
             Search = _search.Text,
             Category = _category.SelectedItem?.ToString(),
-            Region = _region.SelectedItem?.ToString(),
             RadiusMiles = radius,
             State = _region.SelectedItem?.ToString(),
             Limit = limit,
@@ -1137,10 +1136,10 @@ internal sealed class MainForm : Form
             ApplyQuery();
 
             var ok = result.Statuses.Count(s => s.Health == SourceHealth.Ok);
-            // Stale and Empty sources are counted as kept last known good; Failed and MissingToken
+            // Stale and Empty sources are counted as kept last known good; Failed and SkippedNoKey
             // as skipped.
             var stale = result.Statuses.Count(s => s.Health is SourceHealth.Stale or SourceHealth.Empty);
-            var skipped = result.Statuses.Count(s => s.Health is SourceHealth.Failed or SourceHealth.MissingToken);
+            var skipped = result.Statuses.Count(s => s.Health is SourceHealth.Failed or SourceHealth.SkippedNoKey);
             _status.Text = $"Refresh finished  ·  {ok} source(s) OK, {stale} kept last known good, {skipped} skipped  ·  {_catalog.Cameras.Count:N0} cameras.";
         }
         catch (OperationCanceledException)
@@ -1173,11 +1172,11 @@ internal sealed class MainForm : Form
             return;
         }
         using var dlg = new ListUpdateDialog(
-            describe: DescribeList,
-            checkAndUpdate: (progress, token) => UpdateListAsync(progress, token),
+            describeCurrent: DescribeList,
+            check: (progress, token) => UpdateListAsync(progress, token),
             loadFile: LoadListFile,
-            startupCheckEnabled: _settings.CheckListUpdatesAtStartup,
-            setStartupCheck: on =>
+            checkAtStartup: _settings.CheckListUpdatesAtStartup,
+            setCheckAtStartup: on =>
             {
                 _settings.CheckListUpdatesAtStartup = on;
                 UserData.SaveSettings(_settings);
@@ -1197,7 +1196,10 @@ internal sealed class MainForm : Form
         _listBusy = true;
         try
         {
-            var updater = new CatalogUpdater();
+            // CAMFINDER_LIST_CHECK_URL overrides the manifest address (development and tests);
+            // unset or blank, the updater keeps its own address and host pinning.
+            var listUrl = Environment.GetEnvironmentVariable("CAMFINDER_LIST_CHECK_URL");
+            var updater = new CatalogUpdater(manifestUrl: string.IsNullOrWhiteSpace(listUrl) ? null : listUrl.Trim());
             var result = await updater
                 .CheckAndUpdateAsync(_catalog, UserData.CacheSqlitePath, UserData.ZipSources(), progress, token)
                 .ConfigureAwait(true);

@@ -91,7 +91,7 @@ internal sealed class SourceStatusDialog : Form
             // culture.
             int row = grid.Rows.Add(s.Name, s.HealthLabel, s.CameraCount.ToString("N0"), last, s.Message);
             // Healthy rows keep the grid's default colours.
-            if (s.Health == SourceHealth.Failing)
+            if (s.Health == SourceHealth.Failed)
             {
                 grid.Rows[row].DefaultCellStyle.ForeColor = Theme.Danger;
             }

@@ -39,11 +39,11 @@ internal static class Theme
         f.Font = UiFont;
     }
 
-    public static void StyleLabel(Label l, bool pale = false, bool title = false)
+    public static void StyleLabel(Label l, bool pale = false, bool title = false, bool muted = false, bool bold = false)
     {
         l.BackColor = Color.Transparent;
-        // When both title and pale are true, title wins.
-        l.ForeColor = title ? Steel1 : (pale ? CopperPale : Steel2);
+        // Title (or bold) wins over pale, and pale over muted.
+        l.ForeColor = title || bold ? Steel1 : (pale ? CopperPale : (muted ? Steel3 : Steel2));
         // AutoSize is off so the caller's Size controls wrapping. The two-line intro label depends
         // on that.
         l.AutoSize = false;
@@ -63,7 +63,7 @@ internal static class Theme
         c.FlatStyle = FlatStyle.Flat;
     }
 
-    public static Button MakeButton(string text, bool primary = false)
+    public static Button MakeButton(string text, bool primary = false, bool accent = false)
     {
         var b = new Button
         {
@@ -75,7 +75,7 @@ internal static class Theme
             UseVisualStyleBackColor = false,
         };
         b.FlatAppearance.BorderSize = 1;
-        if (primary)
+        if (primary || accent)
         {
             b.BackColor = Copper;
             b.ForeColor = Bg;

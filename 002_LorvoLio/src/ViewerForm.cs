@@ -35,7 +35,7 @@ internal sealed class ViewerForm : Form
         ClientSize = new Size(900, 640);
         KeyPreview = true;
 
-        var header = new Panel { Dock = DockStyle.Top, Height = 58, BackColor = Theme.Bg };
+        var header = new Panel { Dock = DockStyle.Top, Width = 900, Height = 58, BackColor = Theme.Bg };
         var accent = new Panel { Dock = DockStyle.Bottom, Height = 3, BackColor = Theme.Copper };
         var title = new Label { Text = camera.Name, Font = Theme.TitleFont,
             Location = new Point(16, 6), Size = new Size(860, 26), AutoEllipsis = true, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
@@ -53,7 +53,7 @@ internal sealed class ViewerForm : Form
         header.Controls.Add(title);
         header.Controls.Add(accent);
 
-        var statusBar = new Panel { Dock = DockStyle.Bottom, Height = 44, BackColor = Theme.BgCard };
+        var statusBar = new Panel { Dock = DockStyle.Bottom, Width = 900, Height = 44, BackColor = Theme.BgCard };
         Theme.StyleLabel(_status, muted: true);
         _status.Location = new Point(16, 12);
         _status.Size = new Size(520, 20);
@@ -175,7 +175,7 @@ internal sealed class ViewerForm : Form
             {
                 await ShowOfficialPageAsync(); return;
             }
-            await using var source = await res.Content.ReadAsStreamAsync().ConfigureAwait(true);
+            using var source = await res.Content.ReadAsStreamAsync().ConfigureAwait(true);
             using var bytes = new MemoryStream();
             await source.CopyToAsync(bytes).ConfigureAwait(true);
             // A body under 32 bytes is treated as a failed load, not as a picture.

@@ -192,7 +192,7 @@ public sealed class CatalogUpdater
             }
 
             using var mem = new MemoryStream();
-            await using (var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+            using (var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
             {
                 var buf = new byte[81920];
                 int n;
