@@ -255,7 +255,9 @@ FROM cameras";
         // A bare file name has no directory part, so nothing is created for it.
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         // The CREATE TABLE statements have no IF NOT EXISTS, so the file must be gone first; the
-        // write replaces all prior contents.
+        // write replaces all prior contents. Pooled connections still hold the old file open
+        // (which blocks the delete, or keeps serving the deleted file), so they are closed first.
+        SqliteConnection.ClearAllPools();
         if (File.Exists(path)) File.Delete(path);
 
         var csb = new SqliteConnectionStringBuilder { DataSource = path };
