@@ -5,7 +5,6 @@
 #
 #   python3 stubs/feeds/feed_server.py --port 8511 --access-code SOMECODE
 import argparse
-import hmac
 import json
 import re
 import struct
@@ -19,7 +18,6 @@ from urllib.parse import parse_qs, urlsplit
 FL_PATH = "/List/GetData/Cameras"
 WA_PATH = "/Traffic/api/HighwayCameras/HighwayCamerasREST.svc/GetCamerasAsJson"
 IMG_RE = re.compile(r"^/images/wsdot/(\d+)\.png$")
-HOST_RE = re.compile(r"^[A-Za-z0-9.\-]+(:\d{1,5})?$|^\[[0-9A-Fa-f:.]+\](:\d{1,5})?$")
 WIDTH, HEIGHT = 320, 180
 
 
@@ -93,10 +91,7 @@ class Handler(BaseHTTPRequestHandler):
     def do_POST(self):
         if urlsplit(self.path).path != FL_PATH:
             return self.send(404, {"error": "not found"})
-        length = self.headers.get("Content-Length") or "0"
-        length = int(length) if length.isdigit() else -1
-        if length < 0 or length > 65536:
-            return self.send(400, {"error": "bad body length"})
+        length = int(self.headers.get("Content-Length") or 0)
         form = parse_qs(self.rfile.read(length).decode("utf-8", "replace"))
         try:
             draw, start, count = (int(form.get(k, [d])[0]) for k, d in
@@ -113,11 +108,9 @@ class Handler(BaseHTTPRequestHandler):
         parts = urlsplit(self.path)
         if parts.path == WA_PATH:
             code = parse_qs(parts.query).get("AccessCode", [""])[0]
-            if not hmac.compare_digest(code.encode(), self.access_code.encode()):
+            if code != self.access_code:
                 return self.send(401, {"error": "missing or invalid AccessCode"})
-            host = self.headers.get("Host", "")
-            if not HOST_RE.match(host):
-                host = f"127.0.0.1:{self.port}"
+            host = self.headers.get("Host") or f"127.0.0.1:{self.port}"
             return self.send(200, [wa_row(item, host) for item in self.rows["wsdot"]])
         match = IMG_RE.match(parts.path)
         if match and int(match.group(1)) in {item["id"] for item in self.rows["wsdot"]}:
