@@ -134,8 +134,8 @@ public sealed class Fl511Client
         if (string.IsNullOrWhiteSpace(rawId)) return null;
 
         var wkt = "";
-        if (el.TryGetProperty("latLng", out var latLng) &&
-            latLng.TryGetProperty("geography", out var geo) &&
+        if (el.TryGetProperty("latLng", out var latLng) && latLng.ValueKind == JsonValueKind.Object &&
+            latLng.TryGetProperty("geography", out var geo) && geo.ValueKind == JsonValueKind.Object &&
             geo.TryGetProperty("wellKnownText", out var wktEl))
             wkt = wktEl.GetString() ?? "";
         // A row without a parsable WKT point is dropped.

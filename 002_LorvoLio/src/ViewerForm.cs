@@ -95,14 +95,15 @@ internal sealed class ViewerForm : Form
 
         _timer.Interval = 5000;
         _timer.Tick += (_, _) => _ = RefreshViewAsync(false);
-        // Only image mode starts the timer, and only after the first fetch has finished.
+        // Only image mode starts the timer, and only after the first fetch has finished while the
+        // window is still open.
         Load += async (_, _) =>
         {
             var mode = CameraViewer.PreferredMode(_camera);
             if (mode == CameraViewer.Mode.Image)
             {
                 await RefreshViewAsync(force: true);
-                _timer.Start();
+                if (!IsDisposed) _timer.Start();
             }
             else if (mode == CameraViewer.Mode.Page)
             {
@@ -176,7 +177,8 @@ internal sealed class ViewerForm : Form
                 await ShowOfficialPageAsync(); return;
             }
             using var source = await res.Content.ReadAsStreamAsync().ConfigureAwait(true);
-            using var bytes = new MemoryStream();
+            // The image reads from this stream for its whole life, so the stream is not disposed here.
+            var bytes = new MemoryStream();
             await source.CopyToAsync(bytes).ConfigureAwait(true);
             // A body under 32 bytes is treated as a failed load, not as a picture.
             if (bytes.Length < 32) throw new InvalidOperationException("The official image was empty.");

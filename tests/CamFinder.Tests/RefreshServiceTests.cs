@@ -41,7 +41,9 @@ public sealed class RefreshServiceTests
                 int start = int.Parse(form["start"]), length = int.Parse(form["length"]);
                 var rows = Enumerable.Range(start, Math.Max(0, Math.Min(length, Fl511Rows - start))).Select(i =>
                     "{\"id\":" + (501 + i) + ",\"roadway\":\"I-95\",\"direction\":\"Northbound\",\"location\":\"I-95 at Exit " + i +
-                    "\",\"county\":\"Duval\",\"state\":\"Florida\",\"latLng\":{\"geography\":{\"wellKnownText\":\"POINT (-81.65 30." + (100 + i) + ")\"}}}");
+                    "\",\"county\":\"Duval\",\"state\":\"Florida\",\"latLng\":{\"geography\":{\"wellKnownText\":\"POINT (-81.65 30." + (100 + i) + ")\"}}}")
+                    // Rows whose location is null are dropped, not the page.
+                    .Append("{\"id\":9001,\"latLng\":null}").Append("{\"id\":9002,\"latLng\":{\"geography\":null}}");
                 return Json("{\"draw\":" + form["draw"] + ",\"recordsTotal\":" + Fl511Rows + ",\"data\":[" + string.Join(",", rows) + "]}");
             }
             if (request.Method == HttpMethod.Get && url.Contains("GetCamerasAsJson"))
