@@ -56,8 +56,8 @@ public static class CameraCatalogStore
 
         // Radius defaults to 25 miles when null, zero or negative, and is capped at 100. For
         // example 0 gives 25, 250 gives 100 and 40 stays 40.
-        double radius = q.RadiusMiles is { } r && r > 0 ? r : 25;
-        if (radius > 100) radius = 100;
+        double radius = q.RadiusMiles is { } r && r > 0 ? r : AppInfo.DefaultRadiusMiles;
+        if (radius > AppInfo.MaxRadiusMiles) radius = AppInfo.MaxRadiusMiles;
 
         // Nearest first; equal distances fall back to case-insensitive name order.
         rows = rows.Where(m => m.Miles <= radius)

@@ -424,7 +424,7 @@ internal sealed class MainForm : Form
         _zip.Location = new Point(680, 22);
         _zip.Size = new Size(70, 24);
         // Default shown before settings load; ApplySettingsToUi overwrites it.
-        _zip.Text = "10001";
+        _zip.Text = AppInfo.DefaultZip;
 
         Theme.StyleField(_lat);
         _lat.PlaceholderText = "Lat";
@@ -715,7 +715,7 @@ internal sealed class MainForm : Form
         // value.
         _loading = true;
 
-        _zip.Text = string.IsNullOrWhiteSpace(_settings.Zip) ? "10001" : _settings.Zip;
+        _zip.Text = string.IsNullOrWhiteSpace(_settings.Zip) ? AppInfo.DefaultZip : _settings.Zip;
         _lat.Text = _settings.Lat;
         _lon.Text = _settings.Lon;
 
@@ -772,8 +772,8 @@ internal sealed class MainForm : Form
     /// </summary>
     bool TryGetOrigin(out double lat, out double lon, out string label, out string? error)
     {
-        lat = 40.7484;
-        lon = -73.9967;
+        lat = AppInfo.FallbackZipLat;
+        lon = AppInfo.FallbackZipLon;
         label = "fallback 10001";
         error = null;
 
@@ -793,16 +793,16 @@ internal sealed class MainForm : Form
             return false;
         }
 
-        var zip = string.IsNullOrWhiteSpace(_zip.Text) ? "10001" : _zip.Text;
+        var zip = string.IsNullOrWhiteSpace(_zip.Text) ? AppInfo.DefaultZip : _zip.Text;
         var centroid = _zips?.Find(zip);
         if (centroid is null)
         {
             // Only 10001 has a built-in point, so the default still works when no ZIP table could
             // be opened.
-            if (Geo.NormalizeZip(zip) == "10001")
+            if (Geo.NormalizeZip(zip) == AppInfo.DefaultZip)
             {
-                lat = 40.7484;
-                lon = -73.9967;
+                lat = AppInfo.FallbackZipLat;
+                lon = AppInfo.FallbackZipLon;
                 label = "ZIP 10001 (built-in centroid)";
                 return true;
             }
@@ -842,7 +842,7 @@ internal sealed class MainForm : Form
 
         // An empty radius means 25 miles. A non-numeric value or one of 0 or less stops the query.
         // Values over 100 are clamped and written back, for example 250 becomes 100.
-        double radius = 25d;
+        double radius = AppInfo.DefaultRadiusMiles;
         if (_radius.Text.Trim().Length > 0)
         {
             if (!Geo.TryParseNumber(_radius.Text, out radius) || radius <= 0d)
@@ -853,10 +853,10 @@ internal sealed class MainForm : Form
             }
         }
 
-        if (radius > 100d)
+        if (radius > AppInfo.MaxRadiusMiles)
         {
-            radius = 100d;
-            _radius.Text = 100.ToString(CultureInfo.InvariantCulture);
+            radius = AppInfo.MaxRadiusMiles;
+            _radius.Text = AppInfo.MaxRadiusMiles.ToString(CultureInfo.InvariantCulture);
         }
 
         // "All", or anything that does not parse to a positive integer, leaves limit null, which

@@ -1,15 +1,16 @@
 namespace LorvoLio;
 
 using System.Text.Json;
+using LorvoLio.Core;
 
 // ZIP, view mode, category/region filters, search text. Stored separately from sources.json keys.
 internal sealed class UserSettings
 {
-    public string Zip { get; set; } = "10001";
+    public string Zip { get; set; } = AppInfo.DefaultZip;
     public string Lat { get; set; } = "";
     public string Lon { get; set; } = "";
     public string Radius { get; set; } = "";
-    public string Limit { get; set; } = 50.ToString();
+    public string Limit { get; set; } = AppInfo.DefaultLimit.ToString();
     public bool UseCoordinates { get; set; }
     public bool FavoritesOnly { get; set; }
     public string Category { get; set; } = "All";

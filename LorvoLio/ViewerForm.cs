@@ -93,7 +93,7 @@ internal sealed class ViewerForm : Form
         Controls.Add(statusBar);
         Controls.Add(header);
 
-        _timer.Interval = 5000;
+        _timer.Interval = CameraViewer.DefaultRefreshSeconds * 1000;
         _timer.Tick += (_, _) => _ = RefreshViewAsync(false);
         // Only image mode starts the timer, and only after the first fetch has finished while the
         // window is still open.
@@ -191,9 +191,8 @@ internal sealed class ViewerForm : Form
             previous?.Dispose();
             _picture.Visible = true; _hint.Visible = false; _failures = 0;
             _status.ForeColor = Theme.CopperPale;
-            // The 5 here must match the timer's 5000 ms interval.
             _status.Text = "Live official still  ·  updated " + DateTime.Now.ToString("h:mm:ss tt")
-                           + "  ·  refreshes every " + 5 + "s";
+                           + "  ·  refreshes every " + CameraViewer.DefaultRefreshSeconds + "s";
         }
         catch (Exception ex)
         {

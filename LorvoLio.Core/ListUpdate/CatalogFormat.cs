@@ -57,7 +57,7 @@ public static class CatalogFormat
         {
             // The limit allows the largest body plus a 64 KiB header line: 209,715,200 + 65,536 =
             // 209,780,736 bytes.
-            raw = Decompress(gzipBytes, MaxContentBytes + 65_536);
+            raw = Decompress(gzipBytes, MaxContentBytes + MaxManifestBytes);
         }
         catch (CatalogException) { throw; }
         catch (Exception ex)
@@ -215,7 +215,7 @@ public static class CatalogFormat
         Str(doc, "min_app_version", out var minApp);
         // A missing or unparsable min_app_version does not block the list.
         if (minApp.Length > 0 && Version.TryParse(minApp, out var needed) &&
-            Version.TryParse("2.6.0", out var current) && needed > current)
+            Version.TryParse(AppInfo.Version, out var current) && needed > current)
         {
             throw new CatalogException(CatalogFailure.NeedsNewerApp, "This list needs CamFinder " + minApp + " or newer.");
         }

@@ -16,7 +16,7 @@ public sealed class CatalogUpdater
     /// Ceiling for a package in bytes: 60 × 1024 × 1024 = 62,914,560. Both the manifest's claimed
     /// size and offline files are held to it.
     /// </summary>
-    private const long MaxPackageBytes = 60L * 1024 * 1024;
+    private const long MaxPackageBytes = CatalogFormat.MaxDownloadBytes;
 
     private readonly HttpClient _http;
     private readonly Uri _manifestUrl;
@@ -40,7 +40,7 @@ public sealed class CatalogUpdater
         // A User-Agent already set on a caller's client is left as it is.
         if (!_http.DefaultRequestHeaders.UserAgent.Any())
         {
-            _http.DefaultRequestHeaders.UserAgent.ParseAdd("CamFinder/2.6.0");
+            _http.DefaultRequestHeaders.UserAgent.ParseAdd("CamFinder/" + AppInfo.Version);
         }
     }
 
@@ -63,7 +63,7 @@ public sealed class CatalogUpdater
             progress?.Report("Checking camlist.example for a newer camera list…");
 
             // The manifest may be at most 64 × 1024 = 65,536 bytes.
-            var manifestBytes = await GetBytesAsync(_manifestUrl, limit: 64 * 1024, ct)
+            var manifestBytes = await GetBytesAsync(_manifestUrl, limit: CatalogFormat.MaxManifestBytes, ct)
                 .ConfigureAwait(false);
             var manifest = CatalogFormat.ReadManifest(manifestBytes, _keys);
 
