@@ -152,7 +152,7 @@ public sealed class Fl511Client
         if (el.TryGetProperty("images", out var images) && images.ValueKind == JsonValueKind.Array)
             foreach (var img in images.EnumerateArray())
             {
-                var url = Str2(img, "videoUrl");
+                var url = StringOf(img, "videoUrl");
                 // A flag counts only when it is literally JSON true. "true" as a string or 1 does
                 // not.
                 var disabled = Flag(img, "videoDisabled") || Flag(img, "disabled") || Flag(img, "blocked");
@@ -220,7 +220,7 @@ public sealed class Fl511Client
         return name.Length > 0 ? name : "FL511 camera";
     }
 
-    private static string Str2(JsonElement el, string name) =>
+    private static string StringOf(JsonElement el, string name) =>
         el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     private static bool Flag(JsonElement el, string name) =>

@@ -814,8 +814,7 @@ internal sealed class MainForm : Form
         lat = centroid.Latitude;
         lon = centroid.Longitude;
         var place = string.IsNullOrEmpty(centroid.Place) ? "" : $"{centroid.Place}, ";
-        var st = centroid.State;
-        label = $"ZIP {centroid.Zip} — {place}{st}";
+        label = $"ZIP {centroid.Zip} — {place}{centroid.State}";
         return true;
     }
 
@@ -827,10 +826,7 @@ internal sealed class MainForm : Form
         if (persist)
             PersistSettings();
 
-        double originLat, originLon;
-        string label;
-        string? error;
-        if (!TryGetOrigin(out originLat, out originLon, out label, out error))
+        if (!TryGetOrigin(out var originLat, out var originLon, out var label, out var error))
         {
             _originStatus.Text = error ?? "Invalid reference point";
             _originStatus.ForeColor = Theme.Danger;
