@@ -37,11 +37,11 @@ public static class AppInfo
 
     /// <summary>
     /// Marketing / buy page — same URL whether it opens in the system browser
-    /// (AD owned-copy path; GP-2..5) or the embedded WebView2 Store window.
+    /// or the embedded WebView2 Store window.
     /// </summary>
     public const string BuyUrl = "https://belmeza.com/camfinder/buy/";
 
-    /// <summary>Keep in sync with the repo-root <c>VERSION</c> file (see VERSION_SYNC).</summary>
+    /// <summary>Keep in sync with the repo-root <c>VERSION</c> file.</summary>
     public const string Version = "2.6.0";
 
     /// <summary>
@@ -51,7 +51,7 @@ public static class AppInfo
     public const string LicenseCheckUrl = "https://belmeza.com/license/camfinder-check.php";
 
     /// <summary>
-    /// Signed camera-catalog manifest (List Refresh, ADR 0011). Same-origin GET → 200 JSON
+    /// Signed camera-catalog manifest. Same-origin GET → 200 JSON
     /// <c>{resultType,listCheckToken}</c>. Prod default; <c>CAMFINDER_LIST_CHECK_URL</c> overrides it
     /// (CLI/dev/tests only — never the browser Test buttons).
     /// </summary>
@@ -59,18 +59,18 @@ public static class AppInfo
 
     /// <summary>
     /// Anchor for the <c>NeedsNewerApp</c> outcome ("update CamFinder to use the newest list").
-    /// The signed-manifest catalog page (ADR 0011/0008) was retired by the GP-15 cutover —
-    /// point 1/B1: explicitly NOT the decommissioned WebView2 catalog.
+    /// The signed-manifest catalog page was retired: this is explicitly NOT the decommissioned
+    /// WebView2 catalog.
     /// </summary>
     public const string CatalogPageUrl = "https://belmeza.com/camfinder/#camera-list";
 
-    /// <summary>Copyright line for the window footer and About — single source (UC003).</summary>
+    /// <summary>Copyright line for the window footer and About — single source.</summary>
     public const string Copyright = "© 2026 Soltania Wellavel";
 
-    /// <summary>Module-2 requirement: ZIP data credit shown in help/about.</summary>
+    /// <summary>ZIP data credit shown in help/about.</summary>
     public const string GeoNamesCredit = "ZIP centroids © GeoNames (www.geonames.org), CC BY 4.0.";
 
-    /// <summary>Module-2 requirement: 511 cameras shown via official state page links.</summary>
+    /// <summary>511 cameras shown via official state page links.</summary>
     public const string Fl511Credit = "Traffic cameras come from official state 511 / DOT public listings. "
         + "This app shows official public camera images in the app (the agency page opens in a browser only "
         + "as a fallback) and does not store or rebroadcast video.";

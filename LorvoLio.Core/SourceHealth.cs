@@ -18,10 +18,10 @@ public enum SourceHealth
     /// <summary>User switched this source off.</summary>
     SkippedDisabled,
 
-    /// <summary>Came from the bundled demo_cameras.json (modules 3–5), not a real feed.</summary>
+    /// <summary>Came from the bundled demo_cameras.json, not a real feed.</summary>
     Bundled,
 
-    /// <summary>Came from the signed web camera catalog (ADR 0011 merge path for newer-than-binary cameras).</summary>
+    /// <summary>Came from the signed web camera catalog (the merge path for newer-than-binary cameras).</summary>
     Catalog,
 
     /// <summary>Bundled list holds this source's official cameras.</summary>

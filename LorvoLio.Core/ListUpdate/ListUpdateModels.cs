@@ -18,5 +18,5 @@ public enum CatalogFailure
     /// The user is pointed to AppInfo.CatalogPageUrl for this outcome.
     /// </summary>
     NeedsNewerApp,
-    NotNewer            // archive verified (sig+hash OK) but catalog_version <= active — valid-but-idle AD-4 skip
+    NotNewer            // archive verified (sig+hash OK) but catalog_version <= active — valid-but-idle skip
 }
