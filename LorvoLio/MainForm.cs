@@ -17,7 +17,7 @@ internal sealed class MainForm : Form
 {
     readonly TextBox _search = new();
     readonly ComboBox _category = new();
-    readonly ComboBox _region = new();
+    readonly ComboBox _state = new();
     readonly CheckBox _favoritesOnly = new();
     readonly TextBox _zip = new();
     readonly TextBox _lat = new();
@@ -404,13 +404,13 @@ internal sealed class MainForm : Form
         _category.Width = 110;
         _category.SelectedIndexChanged += (_, _) => ApplyQuery();
 
-        _region.DropDownStyle = ComboBoxStyle.DropDownList;
-        Theme.StyleCombo(_region);
-        _region.Items.Add("All");
-        _region.SelectedIndex = 0;
-        _region.Location = new Point(366, 22);
-        _region.Width = 80;
-        _region.SelectedIndexChanged += (_, _) => ApplyQuery();
+        _state.DropDownStyle = ComboBoxStyle.DropDownList;
+        Theme.StyleCombo(_state);
+        _state.Items.Add("All");
+        _state.SelectedIndex = 0;
+        _state.Location = new Point(366, 22);
+        _state.Width = 80;
+        _state.SelectedIndexChanged += (_, _) => ApplyQuery();
 
         _favoritesOnly.Text = "Favorites only";
         _favoritesOnly.ForeColor = Theme.CopperPale;
@@ -450,7 +450,7 @@ internal sealed class MainForm : Form
         {
             L("Search", 16, 4), L("Category", 248, 4), L("State", 366, 4),
             L("ZIP", 680, 4), L("Latitude", 756, 4), L("Longitude", 842, 4),
-            _search, _category, _region, _favoritesOnly, _zip, _lat, _lon, apply
+            _search, _category, _state, _favoritesOnly, _zip, _lat, _lon, apply
         });
 
         return panel;
@@ -618,7 +618,7 @@ internal sealed class MainForm : Form
     {
         // The current choice is remembered so rebuilding the list keeps it. If that state is gone,
         // the selection falls back to All.
-        var current = _region.SelectedItem?.ToString() ?? "All";
+        var current = _state.SelectedItem?.ToString() ?? "All";
         // Case-insensitive: "ny" and "NY" become one entry, spelled as the first one met.
         var states = _catalog.Cameras
             .Select(c => c.State)
@@ -627,12 +627,12 @@ internal sealed class MainForm : Form
             .OrderBy(s => s, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        _region.Items.Clear();
-        _region.Items.Add("All");
+        _state.Items.Clear();
+        _state.Items.Add("All");
         foreach (var s in states)
-            _region.Items.Add(s);
+            _state.Items.Add(s);
 
-        SelectCombo(_region, current, "All");
+        SelectCombo(_state, current, "All");
     }
 
     void LoadCatalog()
@@ -728,7 +728,7 @@ internal sealed class MainForm : Form
         _search.Text = _settings.Search;
         _favoritesOnly.Checked = _settings.FavoritesOnly;
         SelectCombo(_category, _settings.Category, "All");
-        SelectCombo(_region, _settings.Region, "All");
+        SelectCombo(_state, _settings.Region, "All");
         SelectCombo(_limit, string.IsNullOrEmpty(_settings.Limit) ? "50" : _settings.Limit, "50");
 
         _loading = false;
@@ -758,7 +758,7 @@ internal sealed class MainForm : Form
         _settings.Radius = _radius.Text.Trim();
         _settings.Limit = _limit.SelectedItem?.ToString() ?? "50";
         _settings.Category = _category.SelectedItem?.ToString() ?? "All";
-        _settings.Region = _region.SelectedItem?.ToString() ?? "All";
+        _settings.Region = _state.SelectedItem?.ToString() ?? "All";
         // Search text is saved untrimmed so it comes back exactly as typed.
         _settings.Search = _search.Text;
         _settings.FavoritesOnly = _favoritesOnly.Checked;
@@ -871,7 +871,7 @@ internal sealed class MainForm : Form
             Search = _search.Text,
             Category = _category.SelectedItem?.ToString(),
             RadiusMiles = radius,
-            State = _region.SelectedItem?.ToString(),
+            State = _state.SelectedItem?.ToString(),
             Limit = limit,
             FavoriteIds = _favorites,
             FavoritesOnly = _favoritesOnly.Checked,

@@ -34,7 +34,7 @@ public sealed class FormTests
         Ui.Get<TextBox>(form, "_zip").Text = "98101";
         Ui.Button(form, "&Apply").PerformClick();
         Assert.Contains("Seattle", Ui.Get<Label>(form, "_originStatus").Text);
-        Ui.Get<ComboBox>(form, "_region").SelectedItem = "WA";
+        Ui.Get<ComboBox>(form, "_state").SelectedItem = "WA";
         Assert.NotEmpty(Rows(form));
         Assert.All(Rows(form), m => Assert.Equal("WA", m.Camera.State));
 
